@@ -38,7 +38,7 @@ namespace GalbeNor
             }
             finally
             {
-                if (c != null)
+                if (c != null && System.Runtime.InteropServices.Marshal.IsComObject(c))
                 {
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(c);
                 }
@@ -173,7 +173,8 @@ namespace GalbeNor
                 int rows = usedRange.Rows.Count;
                 int cols = usedRange.Columns.Count;
 
-                headerRow = workSheet.Range[workSheet.Cells[1, 1], workSheet.Cells[1, cols]];
+                // Rows 1 and 2 are read so that Value2 is an array even when there is one column.
+                headerRow = workSheet.Range[workSheet.Cells[1, 1], workSheet.Cells[2, cols]];
 
                 object[,] headerValues;
                 try
@@ -222,7 +223,8 @@ namespace GalbeNor
                 int rangeProgress = endProgress - startProgress;
 
                 // Rows are read in blocks of 1000 to keep each COM call and its array bounded. An
-                // error in one block shows a message and skips only that block.
+                // error in one block shows a message and skips only that block, while a cancellation
+                // leaves the method.
                 for (int rowStart = 2; rowStart <= rows; rowStart += 1000)
                 {
                     int rowEnd = Math.Min(rowStart + 1000 - 1, rows);
@@ -305,14 +307,14 @@ namespace GalbeNor
                             progressForm.UpdateProgress(progress);
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (!(ex is OperationCanceledException))
                     {
                         MessageBox.Show($"Error reading data chunk from row {rowStart} to {rowEnd}. {ex.Message}",
                             "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                     finally
                     {
-                        if (currentRange != null)
+                        if (currentRange != null && System.Runtime.InteropServices.Marshal.IsComObject(currentRange))
                         {
                             System.Runtime.InteropServices.Marshal.ReleaseComObject(currentRange);
                         }
@@ -322,11 +324,11 @@ namespace GalbeNor
             finally
             {
                 
-                if (headerRow != null)
+                if (headerRow != null && System.Runtime.InteropServices.Marshal.IsComObject(headerRow))
                 {
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(headerRow);
                 }
-                if (usedRange != null)
+                if (usedRange != null && System.Runtime.InteropServices.Marshal.IsComObject(usedRange))
                 {
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(usedRange);
                 }
@@ -440,7 +442,8 @@ namespace GalbeNor
 
                 try
                 {
-                    headerRow = workSheet.Range[workSheet.Cells[1, 1], workSheet.Cells[1, cols]];
+                    // Rows 1 and 2 are read so that Value2 is an array even when there is one column.
+                    headerRow = workSheet.Range[workSheet.Cells[1, 1], workSheet.Cells[2, cols]];
                     var headerValues = (object[,])headerRow.Value2;
 
                     for (int col = 1; col <= cols; col++)
@@ -467,11 +470,11 @@ namespace GalbeNor
             }
             finally
             {
-                if (headerRow != null)
+                if (headerRow != null && System.Runtime.InteropServices.Marshal.IsComObject(headerRow))
                 {
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(headerRow);
                 }
-                if (usedRange != null)
+                if (usedRange != null && System.Runtime.InteropServices.Marshal.IsComObject(usedRange))
                 {
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(usedRange);
                 }

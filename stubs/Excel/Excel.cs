@@ -136,8 +136,8 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         public Range Cells => new Range(this, 1, 1, MaxRows, MaxColumns, RangeKind.Cells);
-        public Range Rows => new Range(this, 1, 1, MaxRows, MaxColumns, RangeKind.Rows);
-        public Range Columns => new Range(this, 1, 1, MaxRows, MaxColumns, RangeKind.Columns);
+        public Range Rows => Cells.Rows;
+        public Range Columns => Cells.Columns;
 
         /// <summary>
         /// Range[cell1, cell2] spans two cells; Range["A2"] is one cell by its address.

@@ -693,7 +693,8 @@ namespace GalbeNor
             };
 
             geometry.Indices = new HelixToolkit.Wpf.SharpDX.IntCollection(mesh.Faces.SelectMany(f => f.Indices));
-            geometry.Normals = new HelixToolkit.Wpf.SharpDX.Vector3Collection(mesh.Normals.Select(n => new SharpDX.Vector3(n.X, n.Y, n.Z)));
+            // The normals turn the same way as the vertices.
+            geometry.Normals = new HelixToolkit.Wpf.SharpDX.Vector3Collection(mesh.Normals.Select(n => new SharpDX.Vector3(n.X, n.Z, -n.Y)));
 
             // A material with no opacity is drawn at 0.8. Missing colors default to light grey.
             float opacity = material.HasOpacity ? material.Opacity : 0.8f;

@@ -140,6 +140,7 @@ namespace GalbeNor.Tests
             var sheet = Sheet(new object[,] { { "Category : ElementId", "Width : Length", "Comments" } });
             Assert.Equal(new[] { "Category_RegularHandle : ElementId", "Width : Length", "Comments" },
                 Utils.GetWorksheetColumns(sheet));
+            Assert.Equal(new[] { "Width" }, Utils.GetWorksheetColumns(Sheet(new object[,] { { "Width" } })));
 
             var mapping = new Dictionary<string, string>();
             var parameters = new List<string>();

@@ -360,10 +360,10 @@ namespace GalbeNor
 
             for (int i = 0; i < worksheetColumns.Count; i++)
             {
-                var fulCollumnName = worksheetColumns[i];
+                var fullColumnName = worksheetColumns[i];
                 // Only the text before the first colon and the text between the first and second
                 // colons are used.
-                var columnParts = fulCollumnName.Split(':');
+                var columnParts = fullColumnName.Split(':');
                 var cleanedKey = columnParts[0].Trim();
 
                 // Headers with nothing before the colon are ignored.
@@ -379,16 +379,16 @@ namespace GalbeNor
                     {
                         if (!parameterMapping.ContainsKey(cleanedKey))
                         {
-                            parameterMapping[cleanedKey] = fulCollumnName;
+                            parameterMapping[cleanedKey] = fullColumnName;
                             parameters.Add(cleanedKey);
                         }
                     }
                     else
                     {
-                        if (!parameterMapping.ContainsKey(fulCollumnName))
+                        if (!parameterMapping.ContainsKey(fullColumnName))
                         {
-                            parameterMapping[fulCollumnName] = fulCollumnName;
-                            parameters.Add(fulCollumnName);
+                            parameterMapping[fullColumnName] = fullColumnName;
+                            parameters.Add(fullColumnName);
                         }
                     }
                 }
@@ -396,7 +396,7 @@ namespace GalbeNor
                 {
                     if (!parameterMapping.ContainsKey(cleanedKey))
                     {
-                        parameterMapping[cleanedKey] = fulCollumnName;
+                        parameterMapping[cleanedKey] = fullColumnName;
                         parameters.Add(cleanedKey);
                     }
                 }
@@ -626,7 +626,7 @@ namespace GalbeNor
         /// </summary>
         public static HelixToolkit.Wpf.SharpDX.GroupModel3D CreateGroupModel3D(
         Assimp.Scene scene,
-        BoundingBox _boundingBox,
+        BoundingBox boundingBox,
         Dictionary<string, Assimp.Color4D> colorData = null,
         Dictionary<string, float> transparencyData = null,
         List<string> nodeIDs = null)
@@ -666,9 +666,9 @@ namespace GalbeNor
                         material.Opacity = val;
                     }
 
-                    // Every vertex of the included meshes widens _boundingBox. Because BoundingBox
+                    // Every vertex of the included meshes widens boundingBox. Because BoundingBox
                     // is a class, the caller's instance accumulates the bounds across meshes.
-                    var childModel = ConvertMeshToModel3D(mesh, material, _boundingBox);
+                    var childModel = ConvertMeshToModel3D(mesh, material, boundingBox);
                     groupModel.Children.Add(childModel);
                 }
             }
@@ -676,7 +676,7 @@ namespace GalbeNor
             return groupModel;
         }
 
-        private static HelixToolkit.Wpf.SharpDX.MeshGeometryModel3D ConvertMeshToModel3D(Mesh mesh, Material material, BoundingBox _boundingBox)
+        private static HelixToolkit.Wpf.SharpDX.MeshGeometryModel3D ConvertMeshToModel3D(Mesh mesh, Material material, BoundingBox boundingBox)
         {
             var geometry = new HelixToolkit.Wpf.SharpDX.MeshGeometry3D
             {
@@ -687,7 +687,7 @@ namespace GalbeNor
                     var transformedVertex = new SharpDX.Vector3(v.X, v.Z, -v.Y);
 
                     // Update bounding box
-                    _boundingBox.Expand(transformedVertex);
+                    boundingBox.Expand(transformedVertex);
                     return transformedVertex;
                 }))
             };

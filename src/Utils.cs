@@ -53,10 +53,11 @@ namespace GalbeNor
         {
             var random = new Random();
             var result = new char[length];
+            var letters = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz";
 
             for (int i = 0; i < length; i++)
             {
-                result[i] = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz"[random.Next("ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz".Length)];
+                result[i] = letters[random.Next(letters.Length)];
             }
 
             return new string(result);
@@ -286,8 +287,7 @@ namespace GalbeNor
                                     int columnIndex = dataTable.Columns.IndexOf(mappedColumnName);
                                     try
                                     {
-                                        var value = cellValues[row, col];
-                                        dataRow[columnIndex] = value ?? DBNull.Value;
+                                        dataRow[columnIndex] = cellValues[row, col] ?? DBNull.Value;
                                     }
                                     catch (IndexOutOfRangeException)
                                     {
@@ -649,8 +649,7 @@ namespace GalbeNor
                 foreach (var meshIndex in node.MeshIndices)
                 {
                     var mesh = meshes[meshIndex];
-                    int materialIndex = mesh.MaterialIndex;
-                    var material = materials[materialIndex];
+                    var material = materials[mesh.MaterialIndex];
 
                     // The color is written into the scene's shared material. It stays on that
                     // material for every mesh that uses it and for later calls on the same scene.
@@ -668,8 +667,7 @@ namespace GalbeNor
 
                     // Every vertex of the included meshes widens boundingBox. Because BoundingBox
                     // is a class, the caller's instance accumulates the bounds across meshes.
-                    var childModel = ConvertMeshToModel3D(mesh, material, boundingBox);
-                    groupModel.Children.Add(childModel);
+                    groupModel.Children.Add(ConvertMeshToModel3D(mesh, material, boundingBox));
                 }
             }
 
@@ -713,7 +711,7 @@ namespace GalbeNor
                 ? new Color4(material.ColorAmbient.R, material.ColorAmbient.G, material.ColorAmbient.B, material.ColorAmbient.A)
                 : new Color4(0.9f, 0.9f, 0.9f, opacity); 
 
-            var meshModel = new HelixToolkit.Wpf.SharpDX.MeshGeometryModel3D
+            return new HelixToolkit.Wpf.SharpDX.MeshGeometryModel3D
             {
                 Geometry = geometry,
                 Material = new HelixToolkit.Wpf.SharpDX.PhongMaterial()
@@ -723,8 +721,6 @@ namespace GalbeNor
                     AmbientColor = ambientColor
                 }
             };
-
-            return meshModel;
         }
 
         /// <summary>
@@ -739,10 +735,8 @@ namespace GalbeNor
 
             public BoundingBox()
             {
-                const float max = float.MaxValue;
-                Minimum = new  SharpDX.Vector3(max, max, max);
-                const float min = float.MinValue;
-                Maximum = new  SharpDX.Vector3(min, min, min);
+                Minimum = new SharpDX.Vector3(float.MaxValue, float.MaxValue, float.MaxValue);
+                Maximum = new SharpDX.Vector3(float.MinValue, float.MinValue, float.MinValue);
             }
 
             public void Expand(SharpDX.Vector3 point)
